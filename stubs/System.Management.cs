@@ -54,7 +54,6 @@ namespace System.Management
 
         internal ManagementObject(string[] fields)
         {
-            Properties["Name"] = fields[0];
             defragReturnCode = uint.Parse(fields[1]);
             defragRecommended = bool.Parse(fields[2]);
             filePercentFragmentation = uint.Parse(fields[3]);
