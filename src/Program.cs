@@ -20,6 +20,12 @@ namespace check_defrag
 
             try 
             {
+                if (args.Length == 0)
+                {
+                    Manual();
+                    Environment.Exit(3);
+                }
+
                 for (int i = 0; i < args.Length; i++) 
                 { 
                     // Only arguments containing a colon are taken as disks. Any other argument
@@ -62,10 +68,13 @@ namespace check_defrag
                     // parameters for the "DefragAnalysis" method
                     object[] parametersArray = new object[2];
 
-                    // If no volume matches the name, this loop never runs, and the disk ends up in
-                    // neither result list nor in the performance data.
+                    // If no volume matches the name, this loop never runs, and the check after it
+                    // ends the run with UNKNOWN.
+                    bool found = false;
                     foreach (ManagementObject disk in searcher.Get())
                     {
+                        found = true;
+
                         // DefragAnalysis fills its out parameters into this array. Slot 0 gets
                         // DefragRecommended and slot 1 gets the DefragAnalysis object. The return
                         // value is unboxed as uint, so it must arrive as that exact type.
@@ -145,6 +154,12 @@ namespace check_defrag
                             Environment.Exit(3);
                         }
 
+                    }
+
+                    if (!found)
+                    {
+                        Console.WriteLine("Disk {0} was not found", s);
+                        Environment.Exit(3);
                     }
 
                     System.Threading.Thread.Sleep(1000);

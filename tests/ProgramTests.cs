@@ -28,6 +28,7 @@ namespace check_defrag.Tests
         [InlineData("C:\\ 0 False 4\nD:\\ 0 True 9\nF:\\ 0 True 31", "c: d: f:", "you are checking c:,d: and f:, you have to defrag d: and f:|c_file_fragmentation=4% d_file_fragmentation=9% f_file_fragmentation=31% ", 2)]
         [InlineData("C:\\ 0 False 4\nD:\\ 0 True 9", "d:", "you have to defrag d:|d_file_fragmentation=9% ", 2)]
         [InlineData("C:\\ 0 False 4\nE:\\ 5 False 0", "c: e:", "Defrag Engine has failed on disk e:, return code is: 5 => Corrupt Master File Table Detected", 3)]
+        [InlineData("C:\\ 0 False 4", "c: x:", "Disk x: was not found", 3)]
         public void PrintsTheStatusLineAndExitsWithItsCode(string volumes, string arguments, string expected, int expectedExitCode)
         {
             string volumesFile = Path.Combine(AppContext.BaseDirectory, "volumes.txt");
