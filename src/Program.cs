@@ -148,7 +148,7 @@ namespace check_defrag
                                     break;
                             }
 
-                            Console.WriteLine("Defrag Engine has failed on disk {0}, return code is: {1} => {2}", s, (uint)retval, results);
+                            Console.WriteLine("Defrag Engine has failed on disk {0}, return code is: {1} => {2}", s, retval, results);
                             // The first failing disk ends the run with UNKNOWN. Results already
                             // gathered for earlier disks are not printed.
                             Environment.Exit(3);
